@@ -349,17 +349,17 @@ namespace EWShelpers
                     if ( FolderName.Length == 0 )
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.Inbox, new Mailbox( sharedMail ) );
-                        inbox = Folder.Bind( Instance.Service, MyFolder );
+                        inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
                     }
                     else
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.MsgFolderRoot, new Mailbox( sharedMail ) );
-                        inbox = Folder.Bind( Instance.Service, MyFolder );
+                        inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
                     }
                 }
                 else
                 {
-                    inbox = Folder.Bind( Instance.Service, WellKnownFolderName.MsgFolderRoot );
+                    inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, WellKnownFolderName.MsgFolderRoot );
                 }
 
 
