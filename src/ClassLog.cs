@@ -15,10 +15,9 @@ namespace EWShelpers
             try
             {
                 string DestFileName = Path.Combine( System.Windows.Forms.Application.StartupPath, "EWShelpers.log" );
-                // WriteAllText replaces the file on every call, so the log only ever holds the
-                // most recent entry. Any failure to write is swallowed so that logging never
-                // throws back into the caller.
-                File.WriteAllText( DestFileName, $"{DateTime.Now} : { text }" + Environment.NewLine, System.Text.Encoding.UTF8 );
+                // Each entry is appended to the log. Any failure to write is swallowed so that
+                // logging never throws back into the caller.
+                File.AppendAllText( DestFileName, $"{DateTime.Now} : { text }" + Environment.NewLine, System.Text.Encoding.UTF8 );
             }
             catch
             {

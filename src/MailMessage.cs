@@ -97,9 +97,7 @@ namespace EWShelpers
             UniqueId = Instance.RootItemId;
 
             From = GetValue(() => Instance.From, null);
-            // Sender takes From whenever From is present, so it equals the sending address rather
-            // than the sender property.
-            Sender = From ?? GetValue(() => Instance.Sender, null);
+            Sender = GetValue(() => Instance.Sender, null);
 
             // Достаем адреса получателей
             ToRecipients = GetAddresses(() => Instance.ToRecipients);

@@ -79,6 +79,7 @@ namespace EWShelpers.Tests
             using (var server = new TestServer())
             {
                 server.Add("user@example.test/Inbox/1.eml", @"From: Anna Petrova <anna@example.test>
+Sender: Desk <desk@example.test>
 To: User <user@example.test>, bob@example.test
 Cc: Carol <carol@example.test>
 Subject: Fields
@@ -107,6 +108,7 @@ xyz
                 MailMessage message = server.Connect().GetMailMessages("Inbox", 10, false, false).Single();
 
                 Assert.Equal("anna@example.test", message.From.Address);
+                Assert.Equal("desk@example.test", message.Sender.Address);
                 Assert.Equal(new[] { "user@example.test", "bob@example.test" }, message.ToRecipients.Select(x => x.Address));
                 Assert.Equal("carol@example.test", message.CcRecipients.Single().Address);
                 Assert.Equal("user@example.test; bob@example.test", message.ToAddresses);
