@@ -103,7 +103,7 @@ namespace Microsoft.Exchange.WebServices.Data
                     MimePart part = entity as MimePart;
                     if (part == null)
                     {
-                        Attachments.Add(new Attachment(entity.ContentDisposition?.FileName ?? ((MessagePart)entity).Message?.Subject));
+                        Attachments.Add(new Attachment(entity.ContentDisposition?.FileName ?? (entity as MessagePart)?.Message?.Subject));
                         continue;
                     }
                     var content = new MemoryStream();

@@ -235,39 +235,33 @@ namespace Microsoft.Exchange.WebServices.Data
     /// </summary>
     public abstract class SearchFilter
     {
-        internal abstract bool Matches(object target);
+        private readonly PropertyDefinition property;
+        private readonly object value;
+        private readonly Func<int, bool> accepts;
+
+        private SearchFilter(PropertyDefinition propertyDefinition, object value, Func<int, bool> accepts)
+        {
+            property = propertyDefinition;
+            this.value = value;
+            this.accepts = accepts;
+        }
+
+        internal bool Matches(object target)
+        {
+            return accepts(Comparer.Default.Compare(property.Read(target), value));
+        }
 
         public class IsEqualTo : SearchFilter
         {
-            private readonly PropertyDefinition property;
-            private readonly object value;
-
-            public IsEqualTo(PropertyDefinition propertyDefinition, object value)
+            public IsEqualTo(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, x => x == 0)
             {
-                property = propertyDefinition;
-                this.value = value;
-            }
-
-            internal override bool Matches(object target)
-            {
-                return Equals(property.Read(target), value);
             }
         }
 
         public class IsGreaterThan : SearchFilter
         {
-            private readonly PropertyDefinition property;
-            private readonly object value;
-
-            public IsGreaterThan(PropertyDefinition propertyDefinition, object value)
+            public IsGreaterThan(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, x => x > 0)
             {
-                property = propertyDefinition;
-                this.value = value;
-            }
-
-            internal override bool Matches(object target)
-            {
-                return Comparer.Default.Compare(property.Read(target), value) > 0;
             }
         }
     }
