@@ -125,7 +125,7 @@ namespace ExchangeServer
                 case "FindFolders":
                     return Directory.GetDirectories(Full(request[1], true)).OrderBy(x => x).Select(x => FolderRow(Id(x)));
                 case "FindItems":
-                    return Directory.GetFiles(Full(request[1], true), "*.eml").OrderBy(x => x).Select(x => Id(x) + "\t" + IsRead(Id(x)));
+                    return Directory.GetFiles(Full(request[1], true), "*.eml").OrderBy(x => x).Select(Id).Select(x => x + "\t" + IsRead(x));
                 case "GetItem":
                     return new[] { request[1] + "\t" + IsRead(request[1]) + "\t" + Convert.ToBase64String(File.ReadAllBytes(Full(request[1], false))) };
                 case "SetRead":

@@ -172,14 +172,9 @@ namespace Microsoft.Exchange.WebServices.Data
             return new ResponseMessage(this, false, replyAll);
         }
 
-        internal IEnumerable<MimeEntity> MimeAttachments
+        internal MimeMessage Mime
         {
-            get { return mime.Attachments; }
-        }
-
-        internal string MessageId
-        {
-            get { return mime.MessageId; }
+            get { return mime; }
         }
 
         /// <summary>
@@ -245,7 +240,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 }
             }
             EmailMessage.Compose(original.Service, Subject ?? (forward ? "FW: " : "RE: ") + original.Subject, body, to, cc,
-                forward ? original.MimeAttachments : new MimeEntity[0], forward ? null : original.MessageId);
+                forward ? original.Mime.Attachments : new MimeEntity[0], forward ? null : original.Mime.MessageId);
         }
     }
 
