@@ -172,9 +172,9 @@ namespace EWShelpers
 
                             if ( NextFolder == null )
                             {
-                                // Once a level is missing, NextFolder is null, so every later
-                                // level throws and is caught. The result therefore stays null and
-                                // the whole path is reported as not found.
+                                // Once a level is missing, NextFolder is null, so the next
+                                // level throws and is caught, which ends the search. The result
+                                // therefore stays null and the whole path is reported as not found.
                                 founeFolder = null;
                                 continue;
                             }
@@ -182,7 +182,10 @@ namespace EWShelpers
                         }
                         catch
                         {
+                            // A level that cannot be read ends the search, so no later level is
+                            // matched one level too high.
                             founeFolder = null;
+                            break;
                         }
                     }
                 }

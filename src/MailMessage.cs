@@ -389,7 +389,10 @@ namespace EWShelpers
                         }
                         catch
                         {
+                            // A level that cannot be read ends the search, so no later level is
+                            // matched one level too high.
                             founeFolder = null;
+                            break;
                         }
                     }
                 }
@@ -564,14 +567,13 @@ namespace EWShelpers
 
                         FileAttachment fileAttachment = attachment as FileAttachment;
 
-                        // Attachments that are not files, such as embedded items, are not written,
-                        // yet their names are still added to AttachmentFiles.
+                        // Attachments that are not files, such as embedded items, are not written
+                        // and not added to AttachmentFiles.
                         if ( fileAttachment != null )
                         {
                             fileAttachment.Load( destFileName );
+                            AttachmentFiles.Add( destFileName );
                         }
-
-                        AttachmentFiles.Add( destFileName );
                     }
                 }
 
@@ -599,6 +601,10 @@ namespace EWShelpers
                 {
                     return "Index out of range";
                 }
+                if ( !( Instance.Attachments[index] is FileAttachment ) )
+                {
+                    return "Attachment is not a file";
+                }
 
                 try
                 {
@@ -615,8 +621,6 @@ namespace EWShelpers
                 Attachment attachment = Instance.Attachments[index];
                 FileAttachment fileAttachment = attachment as FileAttachment;
 
-                // For an attachment that is not a file, nothing is written but success is still
-                // returned.
                 if ( fileAttachment != null )
                 {
                     fileAttachment.Load( filename );
