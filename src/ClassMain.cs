@@ -107,7 +107,7 @@ namespace EWShelpers
                 if ( Count <= 0 ) Count = 10;
 
                 Folder inbox = null;
-                FolderId founeFolder;
+                FolderId foundFolder;
 
                 if ( FolderName.ToLower().StartsWith( "shared:" ) )
                 {
@@ -157,7 +157,7 @@ namespace EWShelpers
                     inbox.Load();
 
                 FolderName = FolderName.Trim();
-                founeFolder = inbox.Id;
+                foundFolder = inbox.Id;
                 if ( FolderName.Length > 0 )
                 {
                     Folder NextFolder = inbox;
@@ -175,22 +175,22 @@ namespace EWShelpers
                                 // Once a level is missing, NextFolder is null, so the next
                                 // level throws and is caught, which ends the search. The result
                                 // therefore stays null and the whole path is reported as not found.
-                                founeFolder = null;
+                                foundFolder = null;
                                 continue;
                             }
-                            founeFolder = NextFolder.Id;
+                            foundFolder = NextFolder.Id;
                         }
                         catch
                         {
                             // A level that cannot be read ends the search, so no later level is
                             // matched one level too high.
-                            founeFolder = null;
+                            foundFolder = null;
                             break;
                         }
                     }
                 }
 
-                if ( founeFolder == null )
+                if ( foundFolder == null )
                 {
                     LastError = $"Could not find folder {FolderName}.";
                     return null;
@@ -209,7 +209,7 @@ namespace EWShelpers
                 // A null filter returns read and unread items alike. Count limits how many items
                 // are fetched before non-mail items are skipped, so fewer than Count messages can
                 // come back.
-                FindItemsResults<Item> findResults = Service.FindItems(founeFolder, searchFilter, new ItemView( Count ) );
+                FindItemsResults<Item> findResults = Service.FindItems(foundFolder, searchFilter, new ItemView( Count ) );
 
                 foreach ( var item in findResults )
                 {
@@ -276,8 +276,8 @@ namespace EWShelpers
             }
 
             // Add recipients - separated by ;
-            string[] adressTo = MailTo.Split( new char[] { ';' } );
-            foreach ( string To in adressTo )
+            string[] addressTo = MailTo.Split( new char[] { ';' } );
+            foreach ( string To in addressTo )
             {
                 if ( !string.IsNullOrEmpty( To.Trim() ) )
                 {
@@ -303,8 +303,8 @@ namespace EWShelpers
             message.BodyPrefix = new MessageBody( BodyType.HTML, MailBody );
 
             // Add recipients - separated by ;
-            string[] adressTo = MailTo.Split( new char[] { ';' } );
-            foreach ( string To in adressTo )
+            string[] addressTo = MailTo.Split( new char[] { ';' } );
+            foreach ( string To in addressTo )
             {
                 if ( !string.IsNullOrEmpty( To.Trim() ) )
                 {

@@ -320,7 +320,7 @@ namespace EWShelpers
             try
             {
                 Folder inbox = null;
-                FolderId founeFolder;
+                FolderId foundFolder;
 
                 // Finds the folder.
                 if ( FolderName.ToLower().StartsWith( "shared:" ) )
@@ -369,7 +369,7 @@ namespace EWShelpers
                     inbox.Load();
 
                 FolderName = FolderName.Trim();
-                founeFolder = inbox.Id;
+                foundFolder = inbox.Id;
                 if ( FolderName.Length > 0 )
                 {
                     Folder NextFolder = inbox;
@@ -382,29 +382,29 @@ namespace EWShelpers
 
                             if ( NextFolder == null )
                             {
-                                founeFolder = null;
+                                foundFolder = null;
                                 continue;
                             }
-                            founeFolder = NextFolder.Id;
+                            foundFolder = NextFolder.Id;
                         }
                         catch
                         {
                             // A level that cannot be read ends the search, so no later level is
                             // matched one level too high.
-                            founeFolder = null;
+                            foundFolder = null;
                             break;
                         }
                     }
                 }
 
-                if ( founeFolder == null )
+                if ( foundFolder == null )
                 {
                     return $"Could not find folder {FolderName}.";
                 }
 
                 // Moving creates a new item on the server, so this object's ids afterwards refer
                 // to the old location.
-                Instance.Move( founeFolder );
+                Instance.Move( foundFolder );
                 return "";
 
             }
