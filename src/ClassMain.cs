@@ -62,8 +62,8 @@ namespace EWShelpers
                     Service.Credentials = new System.Net.NetworkCredential(Username, Password);
                 }
 
-                Uri uuu = new Uri(Server);
-                if (uuu.AbsolutePath == "/") Server = Server.TrimEnd('/') + "/EWS/Exchange.asmx";
+                Uri serverUri = new Uri(Server);
+                if (serverUri.AbsolutePath == "/") Server = Server.TrimEnd('/') + "/EWS/Exchange.asmx";
 
                 Service.Url = new Uri(Server);
 
@@ -106,7 +106,7 @@ namespace EWShelpers
                 // A zero or negative Count falls back to 10.
                 if ( Count <= 0 ) Count = 10;
 
-                Folder inbox = null;
+                Folder rootFolder = null;
                 FolderId foundFolder;
 
                 if ( FolderName.ToLower().StartsWith( "shared:" ) )
@@ -118,11 +118,11 @@ namespace EWShelpers
                     {
                         // RemoveEmptyEntries means "shared::::Inbox" leaves only "Inbox", which is
                         // then tested as the address and rejected.
-                        string[] var_sharedMail = sharedMail.Split( new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries );
-                        sharedMail = var_sharedMail[0];
-                        if ( var_sharedMail.Length >= 2 )
+                        string[] sharedMailParts = sharedMail.Split( new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries );
+                        sharedMail = sharedMailParts[0];
+                        if ( sharedMailParts.Length >= 2 )
                         {
-                            FolderName = var_sharedMail[1].Trim();
+                            FolderName = sharedMailParts[1].Trim();
                         }
                     }
                     if ( !IsValidEmail( sharedMail ) )
@@ -133,34 +133,34 @@ namespace EWShelpers
                     if ( FolderName.Length == 0 )
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.Inbox, new Mailbox( sharedMail ) );
-                        inbox = Folder.Bind( Service, MyFolder );
+                        rootFolder = Folder.Bind( Service, MyFolder );
                     }
                     else
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.MsgFolderRoot, new Mailbox( sharedMail ) );
-                        inbox = Folder.Bind( Service, MyFolder );
+                        rootFolder = Folder.Bind( Service, MyFolder );
                     }
                 }
                 else
                 {
                     // For the caller's own mailbox the path is always resolved from the message
                     // root, so it has to start with a top-level name such as "Inbox".
-                    inbox = Folder.Bind( Service, WellKnownFolderName.MsgFolderRoot );
+                    rootFolder = Folder.Bind( Service, WellKnownFolderName.MsgFolderRoot );
                 }
 
-                if ( inbox == null )
+                if ( rootFolder == null )
                 {
                     LastError = "Error get root folder.";
                     return null;
                 }
                 else
-                    inbox.Load();
+                    rootFolder.Load();
 
                 FolderName = FolderName.Trim();
-                foundFolder = inbox.Id;
+                foundFolder = rootFolder.Id;
                 if ( FolderName.Length > 0 )
                 {
-                    Folder NextFolder = inbox;
+                    Folder NextFolder = rootFolder;
                     string[] folders = FolderName.Split( new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries );
                     foreach ( var fname in folders )
                     {

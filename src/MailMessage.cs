@@ -319,7 +319,7 @@ namespace EWShelpers
             // string means the move succeeded.
             try
             {
-                Folder inbox = null;
+                Folder rootFolder = null;
                 FolderId foundFolder;
 
                 // Finds the folder.
@@ -331,11 +331,11 @@ namespace EWShelpers
                     // Get folder name
                     if ( sharedMail.Contains( ":::" ) )
                     {
-                        string[] var_sharedMail = sharedMail.Split( new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries );
-                        sharedMail = var_sharedMail[0];
-                        if ( var_sharedMail.Length >= 2 )
+                        string[] sharedMailParts = sharedMail.Split( new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries );
+                        sharedMail = sharedMailParts[0];
+                        if ( sharedMailParts.Length >= 2 )
                         {
-                            FolderName = var_sharedMail[1].Trim();
+                            FolderName = sharedMailParts[1].Trim();
                         }
                     }
 
@@ -347,32 +347,32 @@ namespace EWShelpers
                     if ( FolderName.Length == 0 )
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.Inbox, new Mailbox( sharedMail ) );
-                        inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
+                        rootFolder = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
                     }
                     else
                     {
                         FolderId MyFolder = new FolderId( WellKnownFolderName.MsgFolderRoot, new Mailbox( sharedMail ) );
-                        inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
+                        rootFolder = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, MyFolder );
                     }
                 }
                 else
                 {
-                    inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, WellKnownFolderName.MsgFolderRoot );
+                    rootFolder = Microsoft.Exchange.WebServices.Data.Folder.Bind( Instance.Service, WellKnownFolderName.MsgFolderRoot );
                 }
 
 
-                if ( inbox == null )
+                if ( rootFolder == null )
                 {
                     return "Error get root folder.";
                 }
                 else
-                    inbox.Load();
+                    rootFolder.Load();
 
                 FolderName = FolderName.Trim();
-                foundFolder = inbox.Id;
+                foundFolder = rootFolder.Id;
                 if ( FolderName.Length > 0 )
                 {
-                    Folder NextFolder = inbox;
+                    Folder NextFolder = rootFolder;
                     string[] folders = FolderName.Split( new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries );
                     foreach ( var fname in folders )
                     {
