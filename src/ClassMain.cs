@@ -68,8 +68,7 @@ namespace EWShelpers
                 Service.Url = new Uri(Server);
 
                 //test connection
-                FindFoldersResults foundFolders =
-                        Service.FindFolders(WellKnownFolderName.Root,
+                Service.FindFolders(WellKnownFolderName.Root,
                          new SearchFilter.IsGreaterThan(FolderSchema.TotalCount, 0),
                          new FolderView(10));
 
@@ -366,8 +365,7 @@ namespace EWShelpers
                 // for reading its content, not for server operations. Any failure returns null
                 // with no error text.
                 EmailMessage newMessage = new EmailMessage( new ExchangeService( ExchangeVersion.Exchange2013_SP1 ) ) { MimeContent = new MimeContent( "UTF-8 ", mimeContent ) };
-                var file = new MailMessage( newMessage );
-                return file;
+                return new MailMessage( newMessage );
             }
             catch
             {

@@ -618,8 +618,7 @@ namespace EWShelpers
                 }
                 catch { }
 
-                Attachment attachment = Instance.Attachments[index];
-                FileAttachment fileAttachment = attachment as FileAttachment;
+                FileAttachment fileAttachment = Instance.Attachments[index] as FileAttachment;
 
                 if ( fileAttachment != null )
                 {
