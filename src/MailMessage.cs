@@ -601,7 +601,8 @@ namespace EWShelpers
                 {
                     return "Index out of range";
                 }
-                if ( !( Instance.Attachments[index] is FileAttachment ) )
+                FileAttachment fileAttachment = Instance.Attachments[index] as FileAttachment;
+                if ( fileAttachment == null )
                 {
                     return "Attachment is not a file";
                 }
@@ -618,12 +619,7 @@ namespace EWShelpers
                 }
                 catch { }
 
-                FileAttachment fileAttachment = Instance.Attachments[index] as FileAttachment;
-
-                if ( fileAttachment != null )
-                {
-                    fileAttachment.Load( filename );
-                }
+                fileAttachment.Load( filename );
 
                 return "";
             }
