@@ -171,11 +171,10 @@ namespace EWShelpers
 
                             if ( NextFolder == null )
                             {
-                                // Once a level is missing, NextFolder is null, so the next
-                                // level throws and is caught, which ends the search. The result
-                                // therefore stays null and the whole path is reported as not found.
+                                // A missing level ends the search, and the whole path is
+                                // reported as not found.
                                 foundFolder = null;
-                                continue;
+                                break;
                             }
                             foundFolder = NextFolder.Id;
                         }

@@ -383,7 +383,7 @@ namespace EWShelpers
                             if ( NextFolder == null )
                             {
                                 foundFolder = null;
-                                continue;
+                                break;
                             }
                             foundFolder = NextFolder.Id;
                         }
